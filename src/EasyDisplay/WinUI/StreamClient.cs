@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace EasyDisplay.WinUI;
+
+public sealed class StreamClient : IAsyncDisposable
+{
+    private readonly ClientWebSocket _frames = new();
+    private readonly ClientWebSocket _control = new();
+    private CancellationTokenSource? _cts;
+
+    public event Action<byte[]>? FrameReceived;
+    public event Action<double, double, bool>? CursorMoved;
+    public event Action<int>? RoundTrip;
+    public event Action<string>? StatusChanged;
+
+    public bool IsConnected => _frames.State == WebSocketState.Open;
+
+    public async Task ConnectAsync(string host, int port, bool secure = false)
+    {
+        // Cancels any previous session's loops before creating a fresh token source.
+        Disconnect();
+        _cts = new CancellationTokenSource();
+        var scheme = secure ? "wss" : "ws";
+        var frameUri = new Uri($"{scheme}://{host}:{port}/ws");
+        StatusChanged?.Invoke("Connecting");
+        await _frames.ConnectAsync(frameUri, _cts.Token);
+        StatusChanged?.Invoke("Connected");
+        var hello = JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["t"] = "hello", ["w"] = 1920, ["h"] = 1080, ["dpr"] = 1,
+            ["device"] = "Windows viewer", ["codec"] = ""
+        });
+        await SendAsync(_frames, hello);
+        // Receive, ping and control setup run unawaited, so ConnectAsync returns as soon as the
+        // greeting is sent.
+        _ = Task.Run(() => PumpAsync(_frames, false, _cts.Token));
+        _ = Task.Run(() => PingAsync(_cts.Token));
+        _ = Task.Run(() => ConnectControlAsync(host, port, secure, _cts.Token));
+    }
+
+    private async Task ConnectControlAsync(string host, int port, bool secure, CancellationToken token)
+    {
+        try
+        {
+            var scheme = secure ? "wss" : "ws";
+            await _control.ConnectAsync(new Uri($"{scheme}://{host}:{port}/control"), token);
+            await SendAsync(_control, "{\"t\":\"hello\",\"w\":0,\"h\":0,\"codec\":\"control\"}");
+            _ = Task.Run(() => PumpAsync(_control, true, token));
+        }
+        catch { }
+    }
+
+    private async Task PingAsync(CancellationToken token)
+    {
+        while (!token.IsCancellationRequested)
+        {
+            try
+            {
+                var ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                await SendAsync(_frames, $"{{\"t\":\"ping\",\"at\":{ms}}}");
+                // One ping per second; cancellation ends the delay and the loop.
+                await Task.Delay(1000, token);
+            }
+            catch { break; }
+        }
+    }
+
+    private async Task PumpAsync(ClientWebSocket socket, bool isControl, CancellationToken token)
+    {
+        var buffer = new byte[1_048_576];
+        var message = new List<byte>(1_048_576);
+        try
+        {
+            while (!token.IsCancellationRequested && socket.State == WebSocketState.Open)
+            {
+                var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+                if (result.MessageType == WebSocketMessageType.Close)
+                {
+                    StatusChanged?.Invoke("Disconnected");
+                    return;
+                }
+                // Fragments accumulate until EndOfMessage, so one payload may span many 1 MiB
+                // reads.
+                message.AddRange(new ArraySegment<byte>(buffer, 0, result.Count));
+                if (!result.EndOfMessage) continue;
+                var payload = message.ToArray();
+                message.Clear();
+                // Control-channel messages are read to completion and then discarded, so only the
+                // frame socket raises cursor, pong or frame events.
+                if (isControl) continue;
+                if (result.MessageType == WebSocketMessageType.Text)
+                    HandleText(payload);
+                else
+                    HandleBinary(payload);
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusChanged?.Invoke(ex.Message);
+        }
+    }
+
+    private void HandleText(byte[] payload)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(payload);
+            var root = document.RootElement;
+            if (!root.TryGetProperty("t", out var typeElement)) return;
+            switch (typeElement.GetString())
+            {
+                case "cursor":
+                    CursorMoved?.Invoke(root.GetProperty("x").GetDouble(), root.GetProperty("y").GetDouble(), root.GetProperty("v").GetInt32() == 1);
+                    break;
+                case "pong":
+                    // A pong counts only when it echoes "at" and carries "host"; the round trip is
+                    // now minus the echoed send time, e.g. 1700 minus 1650 gives 50 ms.
+                    if (root.TryGetProperty("at", out var sent) && root.TryGetProperty("host", out _))
+                    {
+                        var rtt = (int)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - sent.GetInt64());
+                        RoundTrip?.Invoke(rtt);
+                    }
+                    break;
+            }
+        }
+        catch { }
+    }
+
+    private void HandleBinary(byte[] payload)
+    {
+        // Binary frames carry a 9-byte header whose first byte is 2; anything shorter than 10
+        // bytes or with another first byte is dropped. A 1009-byte message yields a 1000-byte
+        // image.
+        if (payload.Length <= 9 || payload[0] != 2) return;
+        var image = new byte[payload.Length - 9];
+        Buffer.BlockCopy(payload, 9, image, 0, image.Length);
+        FrameReceived?.Invoke(image);
+    }
+
+    public async Task SendInputAsync(string json)
+    {
+        // Input goes over the control socket once it is open and falls back to the frame socket
+        // until then, or whenever the control socket is not open.
+        var socket = _control.State == WebSocketState.Open ? _control : _frames;
+        if (socket.State != WebSocketState.Open) return;
+        await SendAsync(socket, json);
+    }
+
+    private static Task SendAsync(ClientWebSocket socket, string text)
+        => socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+
+    public void Disconnect()
+    {
+        // Only cancels the loops; the sockets stay allocated until DisposeAsync.
+        _cts?.Cancel();
+        _cts = null;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Disconnect();
+        try { _frames.Dispose(); } catch { }
+        try { _control.Dispose(); } catch { }
+        await Task.CompletedTask;
+    }
+}

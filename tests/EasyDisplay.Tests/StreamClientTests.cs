@@ -80,7 +80,7 @@ public class StreamClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AFailedConnectThrowsAndLeavesItsMessageLast()
+    public async Task AFailedConnectThrowsLeavesItsMessageLastAndTheNextConnectWorks()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -95,5 +95,23 @@ public class StreamClientTests : IAsyncLifetime
         Assert.NotEmpty(failure.Message);
         Assert.Equal(new[] { "Connecting" }, statuses);
         Assert.False(_client.IsConnected);
+
+        // A mistyped port is corrected without restarting the viewer.
+        var frame = Next<byte[]>(handler => _client.FrameReceived += handler);
+        await _client.ConnectAsync("127.0.0.1", _port);
+        Assert.Equal(File.ReadAllBytes(Sample), await frame);
+    }
+
+    [Fact]
+    public async Task ConnectsAgainAfterDisconnect()
+    {
+        await _client.ConnectAsync("127.0.0.1", _port);
+        _client.Disconnect();
+
+        var frame = Next<byte[]>(handler => _client.FrameReceived += handler);
+        await _client.ConnectAsync("127.0.0.1", _port);
+
+        Assert.Equal(File.ReadAllBytes(Sample), await frame);
+        Assert.True(_client.IsConnected);
     }
 }

@@ -10,8 +10,8 @@ namespace EasyDisplay.WinUI;
 
 public sealed class StreamClient : IAsyncDisposable
 {
-    private readonly ClientWebSocket _frames = new();
-    private readonly ClientWebSocket _control = new();
+    private ClientWebSocket _frames = new();
+    private ClientWebSocket _control = new();
     private CancellationTokenSource? _cts;
 
     public event Action<byte[]>? FrameReceived;
@@ -26,44 +26,49 @@ public sealed class StreamClient : IAsyncDisposable
         // Cancels any previous session's loops before creating a fresh token source.
         Disconnect();
         _cts = new CancellationTokenSource();
+        // A ClientWebSocket serves one connection only, so each session starts on new sockets. The
+        // loops get this session's sockets and token, since the next session replaces the fields.
+        var frames = _frames = new ClientWebSocket();
+        var control = _control = new ClientWebSocket();
+        var token = _cts.Token;
         var scheme = secure ? "wss" : "ws";
         var frameUri = new Uri($"{scheme}://{host}:{port}/ws");
         StatusChanged?.Invoke("Connecting");
-        await _frames.ConnectAsync(frameUri, _cts.Token);
+        await frames.ConnectAsync(frameUri, token);
         StatusChanged?.Invoke("Connected");
         var hello = JsonSerializer.Serialize(new Dictionary<string, object>
         {
             ["t"] = "hello", ["w"] = 1920, ["h"] = 1080, ["dpr"] = 1,
             ["device"] = "Windows viewer", ["codec"] = ""
         });
-        await SendAsync(_frames, hello);
+        await SendAsync(frames, hello);
         // Receive, ping and control setup run unawaited, so ConnectAsync returns as soon as the
         // greeting is sent.
-        _ = Task.Run(() => PumpAsync(_frames, false, _cts.Token));
-        _ = Task.Run(() => PingAsync(_cts.Token));
-        _ = Task.Run(() => ConnectControlAsync(host, port, secure, _cts.Token));
+        _ = Task.Run(() => PumpAsync(frames, false, token));
+        _ = Task.Run(() => PingAsync(frames, token));
+        _ = Task.Run(() => ConnectControlAsync(control, host, port, secure, token));
     }
 
-    private async Task ConnectControlAsync(string host, int port, bool secure, CancellationToken token)
+    private async Task ConnectControlAsync(ClientWebSocket control, string host, int port, bool secure, CancellationToken token)
     {
         try
         {
             var scheme = secure ? "wss" : "ws";
-            await _control.ConnectAsync(new Uri($"{scheme}://{host}:{port}/control"), token);
-            await SendAsync(_control, "{\"t\":\"hello\",\"w\":0,\"h\":0,\"codec\":\"control\"}");
-            _ = Task.Run(() => PumpAsync(_control, true, token));
+            await control.ConnectAsync(new Uri($"{scheme}://{host}:{port}/control"), token);
+            await SendAsync(control, "{\"t\":\"hello\",\"w\":0,\"h\":0,\"codec\":\"control\"}");
+            _ = Task.Run(() => PumpAsync(control, true, token));
         }
         catch { }
     }
 
-    private async Task PingAsync(CancellationToken token)
+    private async Task PingAsync(ClientWebSocket frames, CancellationToken token)
     {
         while (!token.IsCancellationRequested)
         {
             try
             {
                 var ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                await SendAsync(_frames, $"{{\"t\":\"ping\",\"at\":{ms}}}");
+                await SendAsync(frames, $"{{\"t\":\"ping\",\"at\":{ms}}}");
                 // One ping per second; cancellation ends the delay and the loop.
                 await Task.Delay(1000, token);
             }
@@ -157,7 +162,8 @@ public sealed class StreamClient : IAsyncDisposable
 
     public void Disconnect()
     {
-        // Only cancels the loops; the sockets stay allocated until DisposeAsync.
+        // Only cancels the loops; the next ConnectAsync starts on new sockets, and DisposeAsync
+        // disposes the last ones.
         _cts?.Cancel();
         _cts = null;
     }

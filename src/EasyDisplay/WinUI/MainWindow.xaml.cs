@@ -267,7 +267,12 @@ public sealed partial class MainWindow : Window
             {
                 var source = new SoftwareBitmapSource();
                 await source.SetBitmapAsync(bitmap);
+                // The source keeps its own copy of the pixels, so the decoded bitmap is released
+                // now, and the source it replaces once it is off the screen.
+                bitmap.Dispose();
+                var shown = FrameImage.Source as SoftwareBitmapSource;
                 FrameImage.Source = source;
+                shown?.Dispose();
                 // Counted only after the frame is actually shown, so the HUD reports displayed
                 // frames, not frames received.
                 _displayed++;
@@ -358,9 +363,10 @@ public sealed partial class MainWindow : Window
     {
         if (!_connected) return;
         var delta = e.GetCurrentPoint(FrameImage).Properties.MouseWheelDelta;
-        if (delta != 0) await _client.SendInputAsync(InputProtocol.Scroll(delta));
-        // The wheel event is marked handled even when the delta is zero.
+        // The wheel event is marked handled even when the delta is zero, and before the send
+        // awaits, while the event is still routing.
         e.Handled = true;
+        if (delta != 0) await _client.SendInputAsync(InputProtocol.Scroll(delta));
     }
 
     private async void OnKeyDown(object sender, KeyRoutedEventArgs e)

@@ -13,6 +13,7 @@ public sealed class StreamClient : IAsyncDisposable
     private ClientWebSocket _frames = new();
     private ClientWebSocket _control = new();
     private CancellationTokenSource? _cts;
+    private readonly SemaphoreSlim _sending = new(1, 1);
 
     public event Action<byte[]>? FrameReceived;
     public event Action<double, double, bool>? CursorMoved;
@@ -157,8 +158,14 @@ public sealed class StreamClient : IAsyncDisposable
         await SendAsync(socket, json);
     }
 
-    private static Task SendAsync(ClientWebSocket socket, string text)
-        => socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+    private async Task SendAsync(ClientWebSocket socket, string text)
+    {
+        // A WebSocket takes one send at a time, and the ping loop and input share the frame socket
+        // until the control socket is open, so sends wait their turn.
+        await _sending.WaitAsync();
+        try { await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None); }
+        finally { _sending.Release(); }
+    }
 
     public void Disconnect()
     {

@@ -4,12 +4,9 @@ using System.IO;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Markup;
 
-using EasyDisplay.WinUI.EasyDisplay_WinUI_XamlTypeInfo;
-using WinRT;
-
 namespace EasyDisplay.WinUI
 {
-    public partial class App : global::Microsoft.UI.Xaml.Application, global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+    public partial class App : Application, IXamlMetadataProvider
     {
         /// <summary>
         /// Every failure is swallowed, so logging can never throw into the handlers that call it,

@@ -374,9 +374,9 @@ public sealed partial class MainWindow : Window
         if (!_connected) return;
         // Keys that TryPress does not map are left unhandled, so normal focus and navigation
         // handling still sees them.
-        if (!InputProtocol.TryPress((uint)e.Key, out var ops)) return;
+        if (!InputProtocol.TryPress((uint)e.Key, out var message)) return;
         e.Handled = true;
-        await _client.SendInputAsync(ops);
+        await _client.SendInputAsync(message);
     }
 
     private async void OnCharacterReceived(Microsoft.UI.Xaml.UIElement sender, Microsoft.UI.Xaml.Input.CharacterReceivedRoutedEventArgs e)

@@ -316,10 +316,10 @@ public sealed partial class MainWindow : Window
             // still lands somewhere sensible.
             var w = FrameImage.ActualWidth > 0 ? FrameImage.ActualWidth : 800;
             var h = FrameImage.ActualHeight > 0 ? FrameImage.ActualHeight : 600;
-            // 14 is the dot's size, so a coordinate of 1 puts its far edge at the image edge. For
-            // example, a width of 800 gives a left of 786.
-            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(CursorDot, Math.Clamp(x, 0, 1) * (w - 14));
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(CursorDot, Math.Clamp(y, 0, 1) * (h - 14));
+            // Less the dot's size, so a coordinate of 1 puts its far edge at the image edge. For
+            // example, a width of 800 gives a left of 786 for the 14-pixel dot.
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(CursorDot, Math.Clamp(x, 0, 1) * (w - CursorDot.Width));
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(CursorDot, Math.Clamp(y, 0, 1) * (h - CursorDot.Height));
             // A hidden remote cursor still appears, at reduced opacity, so the position stays
             // visible.
             CursorDot.Opacity = visible ? 1.0 : 0.3;
